@@ -205,9 +205,10 @@ namespace TameBond
         /// <summary>Applied at game start and again whenever the setting changes.</summary>
         private static void LoadYoung()
         {
-            // On a parse error the setting is logged as ignored.
-            Young = YoungMap.Parse(YoungCfg.Value, out var error);
+            // On a parse error the setting is logged as ignored and the map in use stays.
+            var young = YoungMap.Parse(YoungCfg.Value, out var error);
             if (error != null) Log.LogError($"Species.Young ignored: {error}");
+            else Young = young;
         }
 
         /// <summary>The world being played, or null where none is; bonds are kept per world.</summary>
