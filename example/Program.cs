@@ -66,7 +66,7 @@ public static class Host
                 else Game.instance.GetPlayerProfile().ClearCustomSpawnPoint();
                 break;
             case "spawn":
-                ZNetScene.instance.Spawn(w[1], At(w, 2)).GetComponent<Character>().SetTamed(w.Length < 5 || w[4] != "wild");
+                ZNetScene.instance.Spawn(w[1], At(w, 2)).GetComponent<Character>()?.SetTamed(w.Length < 5 || w[4] != "wild");
                 break;
             case "hammer":
                 foreach (var piece in hammer.m_pieces.Select(p => p.GetComponent<Piece>()).Where(p => p.m_enabled))
@@ -88,7 +88,8 @@ public static class Host
                 player.TeleportTo(player.transform.position);
                 break;
             case "set":
-                Set(w[1], w[2], string.Join(" ", w.Skip(3)));
+                var setting = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                Set(setting[1], setting[2], setting.Length > 3 ? setting[3].Trim() : "");
                 break;
             default:
                 Console.WriteLine("? commands: world, goto, bed, spawn, hammer, build, use, hover, portal, set");

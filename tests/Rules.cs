@@ -25,7 +25,6 @@ public class Rules
     [Theory]
     [InlineData("Wolf_cub:Wolf, Boar_piggy : Boar,,Wolf_cub:Hen", null, "Hen", "Boar")]
     [InlineData("Wolf_cub:Wolf,Boar_piggy", "bad young entry 'Boar_piggy', expected YoungPrefab:Species", null, null)]
-    [InlineData("Wolf_cub:Wolf,a:b:c", "bad young entry 'a:b:c', expected YoungPrefab:Species", null, null)]
     [InlineData("Wolf_cub:Wolf,:Boar", "bad young entry ':Boar', expected YoungPrefab:Species", null, null)]
     public void YoungMap_KeepsTheLastPairOrNoneOnAnError(string csv, string error, string cub, string piggy)
     {

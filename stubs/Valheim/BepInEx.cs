@@ -206,7 +206,6 @@ namespace BepInEx.Configuration
         private bool reloading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler ConfigReloaded;
 
@@ -279,7 +278,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged()
         {
-            if (SaveOnConfigSet && !reloading) Save();
+            if (!reloading) Save();
         }
     }
 }

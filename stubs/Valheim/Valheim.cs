@@ -10,7 +10,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
@@ -163,8 +162,6 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() =>
         Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Read the runes");
-
-    public string GetHoverName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
