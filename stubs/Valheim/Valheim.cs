@@ -20,7 +20,7 @@ public interface Interactable
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class Localization
