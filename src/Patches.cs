@@ -38,7 +38,7 @@ namespace TameBond
             // Harmony calls Prepare again with the resolved method; only the first, null call does
             // the lookup.
             if (original != null) return true;
-            bool loaded = Chainloader.PluginInfos.ContainsKey("odinplus.TeleportCreatures");
+            bool loaded = Chainloader.PluginInfos.ContainsKey(Plugin.TeleportCreaturesGuid);
             var type = HarmonyLib.AccessTools.TypeByName(TypeName);
             if (type == null)
             {
