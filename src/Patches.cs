@@ -39,7 +39,7 @@ namespace TameBond
             // the lookup.
             if (original != null) return true;
             bool loaded = Chainloader.PluginInfos.ContainsKey(Plugin.TeleportCreaturesGuid);
-            var type = HarmonyLib.AccessTools.TypeByName(TypeName);
+            var type = AccessTools.TypeByName(TypeName);
             if (type == null)
             {
                 if (loaded) Plugin.Log.LogError("TeleportCreatures is loaded but " + TypeName +
@@ -50,7 +50,7 @@ namespace TameBond
                 return false;
             }
             // By parameter name and type, not by position.
-            target = HarmonyLib.AccessTools.FirstMethod(type, m =>
+            target = AccessTools.FirstMethod(type, m =>
                 m.Name == "IsAllowed" && !m.IsStatic && m.ReturnType == typeof(bool) &&
                 m.GetParameters() is ParameterInfo[] p && p.Length == 5 && p[0].ParameterType == typeof(string) &&
                 p[0].Name == "prefabName" && p[1].ParameterType == typeof(bool) && p[1].Name == "isTamed" &&

@@ -19,8 +19,7 @@ namespace TameBond
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency(TeleportCreaturesGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod,
-        Jotunn.Utils.VersionStrictness.Minor)]
+    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "melnelin.TameBond";
