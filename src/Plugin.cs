@@ -147,11 +147,9 @@ namespace TameBond
                         "This species' stone as 'model | #rrggbb tint | Item:Amount,...': a vanilla buildable " +
                         "to clone, a tint for its materials, the build cost. Empty: no stone. Model and tint " +
                         "are read at game start, the cost applies live.", null, admin));
-                // Copied into a local so each handler keeps its own species name.
-                var kind = name;
                 // Only the cost is reapplied live; model and tint are fixed once the piece is
                 // registered.
-                StoneLines[name].SettingChanged += (_, __) => StonePiece.ApplyCost(kind);
+                StoneLines[name].SettingChanged += (_, __) => StonePiece.ApplyCost(name);
             }
 
             // Parsed again after binding, so a value read from the config file replaces the empty
