@@ -6,7 +6,7 @@ namespace TameBond
     // Parsing for the Item:Amount,Item:Amount cost lists.
     public static class Requirements
     {
-        // Empty string parses to an empty list, meaning the service is free. A malformed
+        // Empty string parses to an empty list, meaning the stone is free. A malformed
         // entry skips the whole list rather than charging a partial cost.
         public static List<Requirement> Parse(string csv, out string error)
         {
