@@ -24,7 +24,9 @@ internal static class Example
             host.StandardInput.Close();
             var output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
-            return (output, File.ReadAllText(file));
+            var written = File.ReadAllText(file);
+            Directory.Delete(dir, true);
+            return (output, written);
         }
     }
 
